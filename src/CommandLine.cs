@@ -2,7 +2,7 @@ using Citrix.Agent.Tools;
 using Citrix.Agent.Tools.AgentConfiguration;
 using Citrix.Agent.Tools.AgentConfiguration.Logging;
 using Citrix.Fma.Sdk.Utilities;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Globalization;
 using System.Linq.Expressions;

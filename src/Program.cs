@@ -1,6 +1,6 @@
 using Citrix.Agent.Tools.AgentConfiguration;
 using Citrix.Agent.Tools.AgentConfiguration.Logging;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Globalization;
 using System.Reflection;

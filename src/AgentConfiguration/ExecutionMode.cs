@@ -1,0 +1,11 @@
+namespace Citrix.Agent.Tools.AgentConfiguration
+{
+    public enum ExecutionMode
+    {
+        Configure,
+        Reconfigure,
+        DumpConfiguration,
+        Unconfigure,
+        Upgrade
+    }
+}

@@ -1,0 +1,163 @@
+using Citrix.Agent.Tools.AgentConfiguration;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace AgentConfigurationConsole.Tests
+{
+    /// <summary>
+    /// Runs the built program under mono with its own registry folder and log file. The tests share
+    /// the single-instance lock, so they stay in this one class and do not run in parallel.
+    /// </summary>
+    public sealed class ProgramTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public ProgramTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        private string LogFile => Path.Combine(_folder, "test.log");
+
+        private (int ExitCode, string Output) Run(params string[] args)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentConfigurationConsole.exe");
+            var startInfo = new ProcessStartInfo("mono")
+            {
+                Arguments = string.Join(" ", new[] { exe }.Concat(args).Concat(new[] { "/LogFilename", LogFile }).Select(a => "\"" + a + "\"")),
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true
+            };
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_folder, "registry");
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output);
+            }
+        }
+
+        private string Dump()
+        {
+            var result = Run("/ExecutionMode", "DumpConfiguration");
+            Assert.Equal(0, result.ExitCode);
+            return result.Output;
+        }
+
+        [Fact]
+        public void HelpPrintsEverySwitchAndTheReturnCodes()
+        {
+            var result = Run("/?");
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("/PORTNUMBER <port>", result.Output);
+            Assert.Contains("/LogFilename | /Log <file>", result.Output);
+            Assert.Contains("2 - Commit Failed", result.Output);
+        }
+
+        [Fact]
+        public void ConfigureStoresTheValuesThatDumpConfigurationPrints()
+        {
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1 ddc2", "/PORTNUMBER", "8080", "/PROXY_CONFIG", "proxy:3128").ExitCode);
+
+            string dump = Dump();
+            Assert.Contains("ControllerNames: ddc1 ddc2", dump);
+            Assert.Contains("WcfPort: 8080", dump);
+            Assert.Contains("ProxyConfig: proxy:3128", dump);
+        }
+
+        [Fact]
+        public void ReconfigureWithoutPortKeepsTheStoredPort()
+        {
+            Assert.Equal(0, Run("/SITE_GUID", "site-1", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Equal(0, Run("/ExecutionMode", "Reconfigure", "/SITE_GUID", "site-2").ExitCode);
+
+            string dump = Dump();
+            Assert.Contains("FarmGuid: site-2", dump);
+            Assert.Contains("WcfPort: 8080", dump);
+        }
+
+        [Fact]
+        public void UnconfigureRemovesTheStoredConfiguration()
+        {
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Equal(0, Run("/ExecutionMode", "Unconfigure").ExitCode);
+
+            string dump = Dump();
+            Assert.Contains("ControllerNames: " + Environment.NewLine, dump);
+            Assert.Contains("WcfPort: 80" + Environment.NewLine, dump);
+        }
+
+        [Fact]
+        public void UpgradeKeepsTheStoredConfiguration()
+        {
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Equal(0, Run("/ExecutionMode", "Upgrade").ExitCode);
+
+            string dump = Dump();
+            Assert.Contains("ControllerNames: ddc1", dump);
+            Assert.Contains("WcfPort: 8080", dump);
+        }
+
+        [Fact]
+        public void StrictModeRejectsSwitchesThatDoNotFitAndNotStrictOnlyWarns()
+        {
+            Assert.Equal(2, Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1").ExitCode);
+            Assert.Equal(2, Run("/PORTNUMBER", "0").ExitCode);
+            Assert.Equal(2, Run("/ExecutionMode", "DumpConfiguration", "/CONTROLLERS", "ddc1").ExitCode);
+            Assert.Contains("ControllerNames: " + Environment.NewLine, Dump());
+
+            var result = Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1", "/NotStrict");
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("SITE_GUID and CONTROLLERS must not both be specified.", result.Output);
+            Assert.Contains("FarmGuid: site-1", Dump());
+        }
+
+        [Fact]
+        public void ParsingTakesCombinedValuesAndRejectsUnknownSwitchesAndBadValues()
+        {
+            Assert.Equal(0, Run("/portnumber:8080").ExitCode);
+            Assert.Contains("WcfPort: 8080", Dump());
+
+            // Main's -3 is seen as the process status 253 under mono.
+            Assert.Equal(253, Run("/Unknown").ExitCode);
+            Assert.Equal(253, Run("/PORTNUMBER", "eighty").ExitCode);
+        }
+
+        [Fact]
+        public void LogFilenameReceivesTheHeaderCommandLineFunctionsAndExitCode()
+        {
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1").ExitCode);
+
+            string log = File.ReadAllText(LogFile);
+            Assert.Contains("Command line: ", log);
+            Assert.Contains("/CONTROLLERS", log);
+            Assert.Contains("Enter MainDataModel.Commit", log);
+            Assert.Contains("Exit code: Success", log);
+        }
+
+        [Fact]
+        public void SecondInstanceExitsAlreadyRunningAndChangesNothing()
+        {
+            Assert.True(SingleApplicationInstance.IsFirstInstance());
+            try
+            {
+                Assert.Equal(3, Run("/CONTROLLERS", "ddc1").ExitCode);
+            }
+            finally
+            {
+                SingleApplicationInstance.ReleaseInstance();
+            }
+            Assert.Contains("ControllerNames: " + Environment.NewLine, Dump());
+        }
+    }
+}
