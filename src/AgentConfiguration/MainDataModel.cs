@@ -1,6 +1,7 @@
 using Citrix.Agent.Tools.AgentConfiguration.Logging;
 using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Security.Principal;
 
@@ -14,6 +15,7 @@ namespace Citrix.Agent.Tools.AgentConfiguration
     public sealed class MainDataModel
     {
         private const string ConfigurationKey = @"SOFTWARE\AgentConfiguration";
+        private const string DeleteFirewallRule = "advfirewall firewall delete rule name=\"Broker Agent\"";
         private readonly ILogger _logger;
 
         public MainDataModel(ILogger logger)
@@ -63,6 +65,12 @@ namespace Citrix.Agent.Tools.AgentConfiguration
                             key.SetValue(nameof(ConfigurationData.WcfPort), ConfigurationData.WcfPort, RegistryValueKind.DWord);
                             key.SetValue(nameof(ConfigurationData.EnableBrokerFirewallPorts), ConfigurationData.EnableBrokerFirewallPorts ? 1 : 0, RegistryValueKind.DWord);
                         }
+                        // netsh fails when there is no rule to delete, so only adding must succeed.
+                        RunNetsh(DeleteFirewallRule, mustSucceed: false);
+                        if (ConfigurationData.EnableBrokerFirewallPorts)
+                        {
+                            RunNetsh($"advfirewall firewall add rule name=\"Broker Agent\" dir=in action=allow protocol=TCP localport={ConfigurationData.WcfPort}", mustSucceed: true);
+                        }
                         break;
 
                     case ExecutionMode.DumpConfiguration:
@@ -79,9 +87,34 @@ namespace Citrix.Agent.Tools.AgentConfiguration
 
                     case ExecutionMode.Unconfigure:
                         Registry.LocalMachine.DeleteSubKeyTree(ConfigurationKey, false);
+                        RunNetsh(DeleteFirewallRule, mustSucceed: false);
                         break;
                 }
                 CommitSuccessful = true;
+            }
+        }
+
+        /// <summary>
+        /// Runs the firewall's netsh from the PATH and logs the command and what it printed.
+        /// </summary>
+        private void RunNetsh(string arguments, bool mustSucceed)
+        {
+            var startInfo = new ProcessStartInfo("netsh", arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = (process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd()).Trim();
+                process.WaitForExit();
+                _logger.WriteLine($"netsh {arguments}");
+                _logger.WriteLine($"{output} (exit code {process.ExitCode})");
+                if (mustSucceed && process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException($"netsh {arguments} failed: {output}");
+                }
             }
         }
     }

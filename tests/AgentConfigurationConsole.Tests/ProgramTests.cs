@@ -27,6 +27,10 @@ namespace AgentConfigurationConsole.Tests
 
         private string LogFile => Path.Combine(_folder, "test.log");
 
+        private string RulesFile => Path.Combine(_folder, "firewall.rules");
+
+        private string[] FirewallRules => File.Exists(RulesFile) ? File.ReadAllLines(RulesFile) : new string[0];
+
         private (int ExitCode, string Output) Run(params string[] args)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentConfigurationConsole.exe");
@@ -38,6 +42,9 @@ namespace AgentConfigurationConsole.Tests
                 RedirectStandardInput = true
             };
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_folder, "registry");
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+            startInfo.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            startInfo.EnvironmentVariables["NETSH_RULES"] = RulesFile;
             using (Process process = Process.Start(startInfo))
             {
                 string output = process.StandardOutput.ReadToEnd();
@@ -87,10 +94,12 @@ namespace AgentConfigurationConsole.Tests
         }
 
         [Fact]
-        public void UnconfigureRemovesTheStoredConfiguration()
+        public void UnconfigureRemovesTheStoredConfigurationAndFirewallRule()
         {
-            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080", "/ENABLE_FIREWALL_PORT", "true").ExitCode);
             Assert.Equal(0, Run("/ExecutionMode", "Unconfigure").ExitCode);
+
+            Assert.Empty(FirewallRules);
 
             string dump = Dump();
             Assert.Contains("ControllerNames: " + Environment.NewLine, dump);
@@ -98,14 +107,27 @@ namespace AgentConfigurationConsole.Tests
         }
 
         [Fact]
-        public void UpgradeKeepsTheStoredConfiguration()
+        public void UpgradeKeepsTheStoredConfigurationAndOpensItsFirewallPortAgain()
         {
-            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/PORTNUMBER", "8080", "/ENABLE_FIREWALL_PORT", "true").ExitCode);
+            File.Delete(RulesFile);
             Assert.Equal(0, Run("/ExecutionMode", "Upgrade").ExitCode);
+
+            Assert.Contains("localport=8080", Assert.Single(FirewallRules));
 
             string dump = Dump();
             Assert.Contains("ControllerNames: ddc1", dump);
             Assert.Contains("WcfPort: 8080", dump);
+        }
+
+        [Fact]
+        public void EnableFirewallPortOpensThePortAndFalseClosesIt()
+        {
+            Assert.Equal(0, Run("/CONTROLLERS", "ddc1", "/ENABLE_FIREWALL_PORT", "true", "/PORTNUMBER", "8080").ExitCode);
+            Assert.Contains("localport=8080", Assert.Single(FirewallRules));
+
+            Assert.Equal(0, Run("/ExecutionMode", "Reconfigure", "/CONTROLLERS", "ddc1", "/ENABLE_FIREWALL_PORT", "false").ExitCode);
+            Assert.Empty(FirewallRules);
         }
 
         [Fact]
