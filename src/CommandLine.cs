@@ -158,8 +158,8 @@ namespace AgentConfigurationConsole
                 {
                     int wcfPortNumber = GetOptionParam(() => WcfPortNumber);
 
-                    // Accepts 1 to 65534. Both 0 and 65535 are rejected.
-                    if (wcfPortNumber > 0 && wcfPortNumber < 65535) // Make sure it's in port range
+                    // Accepts 1 to 65535. 0 is rejected.
+                    if (wcfPortNumber > 0 && wcfPortNumber <= 65535) // Make sure it's in port range
                     {
                         model.ConfigurationData.WcfPort = wcfPortNumber;
                     }

@@ -16,13 +16,12 @@ namespace AgentConfigurationConsole
         public static ILogger Create(string logFilename)
         {
             // Default name: executable name plus local time, for example
-            // "tool_2020-01-02_03-04-05.log". It uses the 12-hour "hh" format, so morning and
-            // afternoon runs share names. The file goes under the machine-wide windir Temp folder,
+            // "tool_2020-01-02_03-04-05.log". The file goes under the machine-wide windir Temp folder,
             // and a second path under the user's temp folder is recorded as SymLinkLogFilename.
             if (string.IsNullOrEmpty(logFilename))
             {
                 string filePrefix = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
-                filePrefix += DateTime.Now.ToString("_yyyy-MM-dd_hh-mm-ss", CultureInfo.CurrentCulture);
+                filePrefix += DateTime.Now.ToString("_yyyy-MM-dd_HH-mm-ss", CultureInfo.CurrentCulture);
                 logFilename = Path.Combine(Environment.GetEnvironmentVariable("windir", EnvironmentVariableTarget.Machine) + @"\Temp", filePrefix + ".log");
 
                 LoggerFiles.Instance.LogFileSpecified = false;

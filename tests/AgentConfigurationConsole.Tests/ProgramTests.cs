@@ -135,6 +135,8 @@ namespace AgentConfigurationConsole.Tests
         {
             Assert.Equal(2, Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1").ExitCode);
             Assert.Equal(2, Run("/PORTNUMBER", "0").ExitCode);
+            Assert.Equal(0, Run("/PORTNUMBER", "65535").ExitCode);
+            Assert.Contains("WcfPort: 65535", Dump());
             Assert.Equal(2, Run("/ExecutionMode", "DumpConfiguration", "/CONTROLLERS", "ddc1").ExitCode);
             Assert.Contains("ControllerNames: " + Environment.NewLine, Dump());
 
