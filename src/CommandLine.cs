@@ -185,7 +185,7 @@ namespace AgentConfigurationConsole
 
                 // GetOptionParam turns null into an empty string, so ToLower cannot fail here.
                 // Matching is case-insensitive, for example "ReConfigure" becomes Reconfigure.
-                string mode = GetOptionParam(() => OperationMode).ToLower(CultureInfo.CurrentCulture);
+                string mode = GetOptionParam(() => OperationMode).ToLowerInvariant();
                 switch (mode)
                 {
                     case "configure":

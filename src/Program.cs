@@ -1,3 +1,4 @@
+using Citrix.Agent.Tools;
 using Citrix.Agent.Tools.AgentConfiguration;
 using Citrix.Agent.Tools.AgentConfiguration.Logging;
 using Unity;
@@ -77,7 +78,7 @@ namespace AgentConfigurationConsole
                         Console.WriteLine(ex.ToString());
                         // In practice this only sees errors from showing help. Errors from
                         // validation and commit are caught inside ProcessCommandLine and mapped to
-                        // CommitFailed.
+                        // InvalidCommandLineOptions and CommitFailed.
                         exitCode = ExitCode.InvalidCommandLineOptions;
                     }
                 }
@@ -151,7 +152,7 @@ namespace AgentConfigurationConsole
                     _logger.LogError(ex.StackTrace);
 
                     WriteException(ex);
-                    return ExitCode.CommitFailed;
+                    return ex is InvalidParamUsageException ? ExitCode.InvalidCommandLineOptions : ExitCode.CommitFailed;
                 }
             }
         }

@@ -133,11 +133,11 @@ namespace AgentConfigurationConsole.Tests
         [Fact]
         public void StrictModeRejectsSwitchesThatDoNotFitAndNotStrictOnlyWarns()
         {
-            Assert.Equal(2, Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1").ExitCode);
-            Assert.Equal(2, Run("/PORTNUMBER", "0").ExitCode);
+            Assert.Equal(1, Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1").ExitCode);
+            Assert.Equal(1, Run("/PORTNUMBER", "0").ExitCode);
             Assert.Equal(0, Run("/PORTNUMBER", "65535").ExitCode);
             Assert.Contains("WcfPort: 65535", Dump());
-            Assert.Equal(2, Run("/ExecutionMode", "DumpConfiguration", "/CONTROLLERS", "ddc1").ExitCode);
+            Assert.Equal(1, Run("/ExecutionMode", "DumpConfiguration", "/CONTROLLERS", "ddc1").ExitCode);
             Assert.Contains("ControllerNames: " + Environment.NewLine, Dump());
 
             var result = Run("/SITE_GUID", "site-1", "/CONTROLLERS", "ddc1", "/NotStrict");
