@@ -4,7 +4,6 @@ using Citrix.Agent.Tools.AgentConfiguration.Logging;
 using Citrix.Fma.Sdk.Utilities;
 using Unity;
 using System;
-using System.Globalization;
 using System.Linq.Expressions;
 
 namespace AgentConfigurationConsole
@@ -33,7 +32,7 @@ namespace AgentConfigurationConsole
                 .Add<string>("LogFilename|Log", "file", (file) => LogFilename = file, Strings.UsageTextLogFile)
                 .Add<string>("ExecutionMode", "mode", (mode) => OperationMode = mode, Strings.UsageTextExecutionMode)
                 .Add<string>("SITE_GUID", "FarmGuid", (farm) => FarmGuid = farm, Strings.UsageTextFarmGuid)
-                .Add<string>("CONTROLLERS", "contollers", (contollers) => ControllerNames = contollers, Strings.UsageTextControllers)
+                .Add<string>("CONTROLLERS", "contollers", (controllers) => ControllerNames = controllers, Strings.UsageTextControllers)
                 .Add<int>("PORTNUMBER", "port", (port) => WcfPortNumber = port, Strings.UsageTextWcfPortNumber)
                 .Add<bool>("ENABLE_FIREWALL_PORT", "enabled", (enabled) => EnableBrokerPorts = enabled, Strings.UsageTextFirewall)
                 .Add("PRINT_CONFIG", () => PrintConfig = true)

@@ -120,7 +120,7 @@ namespace AgentConfigurationConsole
                     _commandLine.UpdateDataModel(dataModel);
 
                     // Without Confirm the model is always committed.
-                    var useConfirm = true;
+                    var shouldCommit = true;
                     if (_commandLine.Confirm)
                     {
                         Console.WriteLine();
@@ -139,10 +139,10 @@ namespace AgentConfigurationConsole
                             }
                         } while (keyInfo.Key != ConsoleKey.N);
 
-                        useConfirm = (keyInfo.Key == ConsoleKey.Y);
+                        shouldCommit = (keyInfo.Key == ConsoleKey.Y);
                     }
 
-                    if (useConfirm)
+                    if (shouldCommit)
                         dataModel.Commit();
                     return dataModel.CommitSuccessful ? ExitCode.Success : ExitCode.CommitFailed;
                 }
