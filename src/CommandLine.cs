@@ -5,6 +5,7 @@ using Citrix.Fma.Sdk.Utilities;
 using Unity;
 using System;
 using System.Linq.Expressions;
+using System.Net;
 
 namespace AgentConfigurationConsole
 {
@@ -158,7 +159,7 @@ namespace AgentConfigurationConsole
                     int wcfPortNumber = GetOptionParam(() => WcfPortNumber);
 
                     // Accepts 1 to 65535. 0 is rejected.
-                    if (wcfPortNumber > 0 && wcfPortNumber <= 65535) // Make sure it's in port range
+                    if (wcfPortNumber > 0 && wcfPortNumber <= IPEndPoint.MaxPort) // Make sure it's in port range
                     {
                         model.ConfigurationData.WcfPort = wcfPortNumber;
                     }
