@@ -15,7 +15,8 @@ namespace Citrix.Agent.Tools.AgentConfiguration
     public sealed class MainDataModel
     {
         private const string ConfigurationKey = @"SOFTWARE\AgentConfiguration";
-        private const string DeleteFirewallRule = "advfirewall firewall delete rule name=\"Broker Agent\"";
+        private const string FirewallRuleName = "name=\"Broker Agent\"";
+        private const string DeleteFirewallRule = "advfirewall firewall delete rule " + FirewallRuleName;
         private readonly ILogger _logger;
 
         public MainDataModel(ILogger logger)
@@ -69,7 +70,7 @@ namespace Citrix.Agent.Tools.AgentConfiguration
                         RunNetsh(DeleteFirewallRule, mustSucceed: false);
                         if (ConfigurationData.EnableBrokerFirewallPorts)
                         {
-                            RunNetsh($"advfirewall firewall add rule name=\"Broker Agent\" dir=in action=allow protocol=TCP localport={ConfigurationData.WcfPort}", mustSucceed: true);
+                            RunNetsh($"advfirewall firewall add rule {FirewallRuleName} dir=in action=allow protocol=TCP localport={ConfigurationData.WcfPort}", mustSucceed: true);
                         }
                         break;
 
